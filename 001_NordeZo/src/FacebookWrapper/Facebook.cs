@@ -263,7 +263,10 @@ namespace FacebookWrapper
 				int startIndex = -1, endIndex = -1;
 				int length = 0;
 				
-				if(sUrl.Contains(sSuccessUriFrag) || sUrl.Contains(sSuccessUriMFrag))
+				// Only the page's own address counts: the login dialog names the success page in
+				// its redirect_uri query.
+				String sPage = e.Uri.GetLeftPart(UriPartial.Path);
+				if(sPage.Contains(sSuccessUriFrag) || sPage.Contains(sSuccessUriMFrag))
 				{
 					String authToken = "";
 					String expiresIn = "";
@@ -370,7 +373,7 @@ namespace FacebookWrapper
 			
 			if (user == null)
 			{
-				for (int i = 1; i < friends.Count; i++)
+				for (int i = 0; i < friends.Count; i++)
 				{
 					friendIds.Add(friends.ElementAt(i).id);
 				}

@@ -325,7 +325,7 @@ namespace NordeZo
 		/// <returns>The copy.</returns>
 		/// <param name="srcPath">Source path.</param>
 		/// <param name="destPath">Destination path.</param>
-		public void Copy(string destPath, string srcPath){
+		public void Copy(string srcPath, string destPath){
 			RALVORIAFile.Copy (srcPath, destPath, true);
 		}
 

@@ -136,6 +136,7 @@ namespace NordeZo
 				downloadSize = 0.0f;
 				requestedSize = false;
 			} else {
+				downloadSize = 0.0f;
 				AMPSManager.startAllDownloads ();
 			}	
         }

@@ -69,7 +69,7 @@ namespace NordeZo
         /// Returns null when the file cannot be opened. The caller owns the reader and must dispose
         /// it.
         /// </summary>
-        public static IDisposable OpenText(string filePath)
+        public static StreamReader OpenText(string filePath)
         {
             Task<StreamReader> task = Task.Run(async () =>
             {return await AsyncOpen(filePath); });
@@ -80,7 +80,7 @@ namespace NordeZo
         /// <summary>
         /// Replaces any existing file and returns null on any failure. The caller owns the writer.
         /// </summary>
-        public static IDisposable CreateText(string filePath)
+        public static StreamWriter CreateText(string filePath)
         {
             Task<StreamWriter> task = Task.Run(async () =>
             {return await AsyncCreate(filePath); });
@@ -91,7 +91,7 @@ namespace NordeZo
         /// <summary>
         /// Same rules as CreateText, but it hands back the raw write stream.
         /// </summary>
-        public static IDisposable CreateStreamFile(string filePath)
+        public static Stream CreateStreamFile(string filePath)
         {
             Task<Stream> task = Task.Run(async () =>
             {return await AsyncStreamCreate(filePath); });

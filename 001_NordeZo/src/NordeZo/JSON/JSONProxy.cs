@@ -55,8 +55,8 @@ namespace NordeZo.JSON
                 using (HttpClient client = new HttpClient())
                 {
                     // Replaces whatever src the constructor was given; the URL is rebuilt from
-                    // manager.getLink() on every run.
-                    src = "https://amps.example/amps/api/listassets/" + manager.getLink();
+                    // the server name and manager.getLink() on every run.
+                    src = AMPSConstants.SERVER_NAME() + "listassets/" + manager.getLink();
                     jsonDownloadInProgress = true;
                     response = await client.GetAsync(this.src);
 
@@ -203,8 +203,9 @@ namespace NordeZo.JSON
 
             bool downloaded = await manager.getisAssetFileDownloadedNamed(tempAsset.getFileName(), tempAsset.getFileSizeOnServer());
 
-            // An archived asset already present on disk is marked not downloaded.
-            if (downloaded && tempAsset.isArchived())
+            // A file already on disk with the server's size counts as downloaded, unless it is
+            // an archive.
+            if (downloaded)
             {
                 if (tempAsset.isArchived())
                 {
