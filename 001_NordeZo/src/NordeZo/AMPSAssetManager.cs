@@ -188,7 +188,9 @@ namespace NordeZo
 #region Download queue
 
         /// <summary>
-        /// Queues the asset of the local catalog and starts the queue unless it is suspended.
+        /// Queues the asset of the local catalog and starts the queue unless it is suspended. The
+        /// download takes the server catalog's entry, so the version is the server's whatever
+        /// version the caller names (RALVORIAAssetManager passes the app version there).
         /// </summary>
         public void downloadAssetNamed(string assetName, string version, string userInfo)
         {
