@@ -69,29 +69,39 @@ namespace FacebookExample
                 Console.WriteLine("  " + Facebook.getFriendIdx(id) + ": " + id + " " + Facebook.getFacebookFriendName(i));
             }
 
+            // The ids come from the friend list and the graph file, going round them when they are short.
+            Func<int, string> friend = n => Facebook.getFacebookFriendId(n % friends);
+            string[] requests = Requests();
+            Func<int, string> request = n => requests[n % requests.Length];
+
             Facebook.getPendingRequests();
             game.Done.WaitOne();
-            Facebook.getPendingRequestsForUser("201");
+            Facebook.getPendingRequestsForUser(friend(0));
             game.Done.WaitOne();
 
-            Facebook.sendEnergy("202", "Energy", "Here is some energy");
-            Play("http://requests.example/wmw2/?request=5001&to=202", game);
-            Facebook.sendTicket("203", "Ticket", "Have a ticket");
-            Play("http://requests.example/wmw2/?request=5002&to=203", game);
-            Facebook.requestTicket("201", "Ticket", "Could you send a ticket?", "9002");
-            Play("http://requests.example/wmw2/?request=5003&to=201", game);
+            Facebook.sendEnergy(friend(1), "Energy", "Here is some energy");
+            Play("http://requests.example/wmw2/?request=5001&to=" + friend(1), game);
+            Facebook.sendTicket(friend(2), "Ticket", "Have a ticket");
+            Play("http://requests.example/wmw2/?request=5002&to=" + friend(2), game);
+            Facebook.requestTicket(friend(0), "Ticket", "Could you send a ticket?", request(1));
+            Play("http://requests.example/wmw2/?request=5003&to=" + friend(0), game);
 
             HashSet<string> before = new HashSet<string>(global::Facebook.FacebookClient.Graph.Keys);
-            Facebook.inviteFriends("202,203", "Join me", "Come and play");
+            Facebook.inviteFriends(friend(1) + "," + friend(2), "Join me", "Come and play");
             foreach (string path in global::Facebook.FacebookClient.Graph.Keys.Where(path => !before.Contains(path)))
             {
                 Console.WriteLine("invite posted as " + path + ": " + global::Facebook.FacebookClient.Graph[path]);
             }
-            Facebook.deleteRequest("9001");
-            Console.WriteLine("requests left after deleting 9001: " + string.Join(", ", JArray.Parse(global::Facebook.FacebookClient.Graph["apprequest"]).Select(request => (string)request["request_id"])));
+            Facebook.deleteRequest(request(0));
+            Console.WriteLine("requests left after deleting " + request(0) + ": " + string.Join(", ", Requests()));
 
             Facebook.logout();
             Console.WriteLine("logged in after logout: " + Facebook.isLoggedIn());
+        }
+
+        static string[] Requests()
+        {
+            return JArray.Parse(global::Facebook.FacebookClient.Graph["apprequest"]).Select(request => (string)request["request_id"]).ToArray();
         }
 
         /// <summary>

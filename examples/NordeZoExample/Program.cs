@@ -53,9 +53,13 @@ static class Program
         client.RALVORIAInitAMPSWithValues(args[1], args[2], "hq", "1.0", "phone", "480x800");
         client.RALVORIARequestAMPSCatologSize();
         game.Done.WaitOne();
-        Console.WriteLine("downloading intro alone:");
-        client.GCSAMPSDownloadAsset("intro");
-        game.Done.WaitOne();
+        // A download of an asset that the catalog lacks, or that is installed, sends no answer.
+        if (client.GCSAMPSAssetDoesExist("intro") && !client.GCSAMPSAssetIsInstalled("intro"))
+        {
+            Console.WriteLine("downloading intro alone:");
+            client.GCSAMPSDownloadAsset("intro");
+            game.Done.WaitOne();
+        }
         Console.WriteLine("downloading the rest:");
         client.RALVORIAStartAMPSAssetDownloads();
         game.Done.WaitOne();
