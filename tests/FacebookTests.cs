@@ -39,12 +39,13 @@ namespace FacebookWrapperTests
 
     public class FacebookTests
     {
-        private static readonly Grid page = new Grid();
+        private static readonly DrawingSurface surface = new DrawingSurface();
+        private static readonly Grid page = new Grid { Children = { surface } };
         private readonly Player player = new Player();
 
         public FacebookTests()
         {
-            if (page.Children.Count == 0)
+            if (page.Children.Count == 1)
             {
                 Probe(TestServer.Url);
             }
@@ -69,7 +70,7 @@ namespace FacebookWrapperTests
 
         private static WebBrowser Browser
         {
-            get { return (WebBrowser)page.Children[0]; }
+            get { return (WebBrowser)page.Children[1]; }
         }
 
         /// <summary>
@@ -92,15 +93,18 @@ namespace FacebookWrapperTests
         [Fact]
         public void BrowserIsAddedCollapsedAndClosesOnRequest()
         {
-            Assert.Single(page.Children);
+            Assert.Equal(2, page.Children.Count);
             Assert.Equal(Visibility.Collapsed, Browser.Visibility);
             Assert.Equal(800, Browser.Height);
             Assert.False(Facebook.IsBrowserActive());
             Facebook.facebookClearCookies();
 
+            // The game's drawing surface is hidden while the browser shows.
             Facebook.loginAsync(player, true);
             TestServer.WaitUntil(Facebook.IsBrowserActive);
+            TestServer.WaitUntil(() => surface.Visibility == Visibility.Collapsed);
             Facebook.CloseBrowser();
+            TestServer.WaitUntil(() => surface.Visibility == Visibility.Visible);
             TestServer.WaitUntil(() => !Facebook.IsBrowserActive());
             Assert.Contains("login", player.Log);
             Assert.False(Facebook.isLoggedIn());

@@ -4,6 +4,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
 using NordeZo;
 using SQLite;
 using Windows.Storage;
@@ -64,6 +66,17 @@ public class NordeZoTests
         return local + "\\RALVORIAAssets\\" + fileName;
     }
 
+    /// <summary>
+    /// Runs the work on the UI thread, as the game does, and fails if it does not end there.
+    /// </summary>
+    private static T OnUIThread<T>(Func<T> work)
+    {
+        Task<T> task = new Task<T>(work);
+        Deployment.Current.Dispatcher.BeginInvoke(() => task.RunSynchronously());
+        Assert.True(task.Wait(5000));
+        return task.Result;
+    }
+
     private static List<string> Levels()
     {
         using (SQLiteConnection db = new SQLiteConnection(DBMgr.getDBMgrInstance().GetDbPath()))
@@ -83,15 +96,17 @@ public class NordeZoTests
     [Fact]
     public void ClientBuildsTheManagerTheDatabaseManagerAndTheAssetFolder()
     {
-        new RALVORIA_Client(local + "\\only");
-        Assert.True(Directory.Exists(local + "\\only\\RALVORIAAssets"));
-
         RALVORIAMgr before = RALVORIAMgr.GetManager();
-        NewClient();
+        OnUIThread(NewClient);
         Assert.NotSame(before, RALVORIAMgr.GetManager());
         Assert.True(Directory.Exists(local + "\\RALVORIAAssets"));
         Assert.Equal(local + "\\RALVORIA.db", RALVORIAMgr.GetManager().GetRALVORIADbPath());
         Assert.Equal("01/01/0001 01:01:01", DBMgr.getDBMgrInstance().GetLastModified());
+
+        // A client on a path alone makes its asset folder and calls the manager built last.
+        new RALVORIA_Client(local + "\\only").RALVORIARequestServerTime();
+        Assert.True(Directory.Exists(local + "\\only\\RALVORIAAssets"));
+        TestServer.WaitUntil(() => game.Log.Any(entry => entry.StartsWith("server time ")));
     }
 
     [Fact]
@@ -161,7 +176,7 @@ public class NordeZoTests
     {
         RALVORIA_Client client = Sync();
         string backup = local + "\\backup\\RALVORIA.db";
-        Assert.True(client.RALVORIACopyToRALVORIAPath(backup));
+        Assert.True(OnUIThread(() => client.RALVORIACopyToRALVORIAPath(backup)));
 
         using (SQLiteConnection db = new SQLiteConnection(DBMgr.getDBMgrInstance().GetDbPath()))
         {
@@ -227,10 +242,14 @@ public class NordeZoTests
     public void DownloadSizeCountsWhatIsNewOrNewerOnTheServer()
     {
         RALVORIA_Client client = NewAMPSClient();
-        client.RALVORIARequestAMPSCatologSize();
-        game.WaitFor("size 148");
-        client.RALVORIAStartAMPSAssetDownloads();
-        game.WaitFor("all complete");
+        // On the UI thread, the second catalog request is sent before the first one's answer is read.
+        OnUIThread(() =>
+        {
+            client.RALVORIARequestAMPSCatologSize();
+            client.RALVORIAStartAMPSAssetDownloads();
+            return client;
+        });
+        game.WaitFor("size 148", "all complete");
         TestServer.WaitUntil(() => File.Exists(Asset("RALVORIAAmps.catalog")) && new FileInfo(Asset("RALVORIAAmps.catalog")).Length > 0);
 
         client = NewAMPSClient();
@@ -290,6 +309,29 @@ public class NordeZoTests
         Assert.True(client.GCSAMPSAssetIsInstalled("level1"));
         Assert.False(client.GCSAMPSAssetIsInstalled("intro"));
         Assert.DoesNotContain("started intro", game.Log);
+    }
+
+    [Fact]
+    public void DatabaseManagerInsertsARowOfSeveralColumnsAndUpdatesItOnAnUnquotedKeyThatIsNotFirst()
+    {
+        DBMgr db = new DBMgr(local);
+        db.open();
+        db.setTableName("sql_queries");
+        db.AddKeyValueToSectionMap("shop", new Dictionary<string, string> { { "shop", "CREATE TABLE shop (item TEXT, id TEXT PRIMARY KEY, price TEXT)" } });
+        db.UpdateDatabase();
+        db.setTableName("shop");
+        foreach (string price in new[] { "5", "7" })
+        {
+            db.AddKeyValueToSectionMap("1", new Dictionary<string, string> { { "item", "gem" }, { "id", "1" }, { "price", price } });
+            db.UpdateDatabase();
+        }
+        db.close();
+
+        Assert.Equal(0, db.GetFail());
+        using (SQLiteConnection conn = new SQLiteConnection(db.GetDbPath()))
+        {
+            Assert.Equal(new[] { "1:gem:7" }, conn.QueryScalars<string>("SELECT id || ':' || item || ':' || price FROM shop"));
+        }
     }
 
     [Fact]

@@ -3,7 +3,8 @@
 // PHONE_LOCAL_FOLDER (an environment variable; by default "PhoneLocal/Local" in the temp folder).
 // As on the phone, a path is used exactly as given and a child's path is its folder's path + "\" +
 // its name; on Linux the backslash is then part of a file name, so every caller names the same file.
-// A missing file or folder throws when awaited.
+// A file or folder is looked up after the caller has gone on, as on the phone, and a missing one
+// throws when awaited.
 using System;
 using System.IO;
 using System.Threading.Tasks;
@@ -46,6 +47,7 @@ namespace Windows.Storage
 
         public static async Task<StorageFolder> GetFolderFromPathAsync(string path)
         {
+            await Task.Yield();
             if (!Directory.Exists(path))
             {
                 throw new FileNotFoundException("No folder at " + path);
@@ -90,6 +92,7 @@ namespace Windows.Storage
 
         public static async Task<StorageFile> GetFileFromPathAsync(string path)
         {
+            await Task.Yield();
             if (!File.Exists(path))
             {
                 throw new FileNotFoundException("No file at " + path);

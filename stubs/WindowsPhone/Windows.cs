@@ -44,7 +44,8 @@ namespace System.Windows
 
     /// <summary>
     /// The UI thread: one thread running a message loop, with a synchronization context that
-    /// queues to it. Work queued with BeginInvoke runs there in order.
+    /// queues to it. Work queued with BeginInvoke runs there in order. As on the phone, an
+    /// exception that the work leaves unhandled ends the app.
     /// </summary>
     public sealed class Dispatcher
     {
@@ -74,14 +75,7 @@ namespace System.Windows
             SynchronizationContext.SetSynchronizationContext(new DispatcherSynchronizationContext(this));
             foreach (Action action in queue.GetConsumingEnumerable())
             {
-                try
-                {
-                    action();
-                }
-                catch (Exception e)
-                {
-                    Console.Error.WriteLine("Unhandled exception on the UI thread: " + e);
-                }
+                action();
             }
         }
 
@@ -159,6 +153,13 @@ namespace System.Windows.Controls
         }
 
         public UIElementCollection Children { get; }
+    }
+
+    /// <summary>
+    /// The surface the game draws on; it shows nothing here.
+    /// </summary>
+    public sealed class DrawingSurface : FrameworkElement
+    {
     }
 
     /// <summary>

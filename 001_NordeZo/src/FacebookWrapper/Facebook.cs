@@ -129,7 +129,7 @@ namespace FacebookWrapper
 			
 			foreach (UIElement child in parentGrid.Children)
 			{
-				if (child.GetType() == Type.GetType("DrawingSurface"))
+				if (child is DrawingSurface)
 				{
 					child.Visibility = !bVisible ? Visibility.Visible : Visibility.Collapsed;
 				}
@@ -834,7 +834,7 @@ namespace FacebookWrapper
 			string uri = "http://www.facebook.com/dialog/apprequests?app_id=" + ApplicationId;
 			uri += "&redirect_uri=" + RequestRedirectBaseUrl;
 			uri += "&message=" + Uri.EscapeDataString(message);
-			uri += "&title=" + title;
+			uri += "&title=" + Uri.EscapeDataString(title);
 			uri += "&data=\"requestType:" + requestType + "\"";
 			uri += "&to=" + idDest;
 			

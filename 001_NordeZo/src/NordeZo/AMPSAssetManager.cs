@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Net.Http;
 using System.Threading;
@@ -132,7 +133,7 @@ namespace NordeZo
                 return false;
             }
             AMPSAsset asset = assetNamed(assetName);
-            return asset == null || Double.Parse(serverVersion) > Double.Parse(asset.getAssetVersion());
+            return asset == null || Double.Parse(serverVersion, CultureInfo.InvariantCulture) > Double.Parse(asset.getAssetVersion(), CultureInfo.InvariantCulture);
         }
 
         /// <summary>

@@ -75,7 +75,7 @@ namespace NordeZo
 			try {
 				dbConn = new SQLiteConnection (GetDbPath ());
 			} catch (Exception ex) {
-
+				throw;
 			}
 		}
 
@@ -206,7 +206,7 @@ namespace NordeZo
 					if (insertValue.Contains ("\'")) {
 						insertValue = ReplaceApostrophe (insertValue);
 					}
-					columns = columns + string.Format (" {0}, ", item.Key);
+					columns = columns + string.Format (" {0}, ", _value.Key);
 					values = values + string.Format (" \'{0}\', ", insertValue);
 				}
 
@@ -244,14 +244,15 @@ namespace NordeZo
 					if (qClass.sql.Contains ("PRIMARY KEY")) {
 						string list = qClass.sql.Substring (0, qClass.sql.IndexOf ("PRIMARY KEY"));
 						if (list.IndexOf (",") > 0) {
-							list = list.Substring (list.LastIndexOf (",") + 2);
+							list = list.Substring (list.LastIndexOf (",") + 1);
 						} else {
-							list = list.Substring (list.LastIndexOf ("(") + 2);
+							list = list.Substring (list.LastIndexOf ("(") + 1);
 						}
+						list = list.TrimStart ().TrimStart ('\"', '\'');
 						if (list.IndexOf ('\"') > 0) {
 							list = list.Substring (0, list.IndexOf ('\"'));
 						} else {
-							list = list.Substring (0, list.IndexOf ('\''));
+							list = list.Substring (0, list.IndexOfAny (new char[] { '\'', ' ' }));
 						}
 						primaryKey = list;
 					}
@@ -262,14 +263,14 @@ namespace NordeZo
 			foreach (var item in updateMap) {
 				IDictionary<String, String> innerItem = item.Value;
 				foreach (var _value in innerItem) {
-					if (item.Key.Equals (primaryKey)) {
+					if (_value.Key.Equals (primaryKey)) {
 						updateValue = _value.Value;
 					}
 					string queryValue = _value.Value;
 					if (queryValue.Contains ("\'")) {
 						queryValue = ReplaceApostrophe (queryValue);
 					}
-					updateString = updateString + string.Format (" {0}='{1}', ", item.Key, queryValue);
+					updateString = updateString + string.Format (" {0}='{1}', ", _value.Key, queryValue);
 				}
 			}
 			try {

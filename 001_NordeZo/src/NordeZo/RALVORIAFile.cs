@@ -27,7 +27,8 @@ namespace NordeZo
 
         public static bool Exists(String filePath)
         {
-            Task<bool> task = ExistsAsync(filePath);
+            Task<bool> task = Task.Run(async () =>
+            {return await ExistsAsync(filePath); });
             task.Wait();
             return task.Result;
         }
@@ -49,7 +50,8 @@ namespace NordeZo
                 String destFolder = destPath.Substring(0, destPath.LastIndexOf('\\'));
                 String destFileName = destPath.Substring(destPath.LastIndexOf('\\') + 1);
                 mkdirs(destFolder);
-                Task task = FileCopyAsync(sourcePath, destPath, overwrite);
+                Task task = Task.Run(async () =>
+                {await FileCopyAsync(sourcePath, destPath, overwrite); });
                 task.Wait();
             }
         }
@@ -130,15 +132,18 @@ namespace NordeZo
                     }
                     // Each level is checked under the folder reached so far. Existing levels are
                     // opened and missing ones are created, so a partly existing chain is kept.
-                    if (!(ExistsFolderAsync(folder.Path + "\\" + folderName).Result))
+                    if (!(Task.Run(async () =>
+                    {return await ExistsFolderAsync(folder.Path + "\\" + folderName); }).Result))
                     {
-                        Task<StorageFolder> task = FolderCreateAsync(folder, folderName);
+                        Task<StorageFolder> task = Task.Run(async () =>
+                        {return await FolderCreateAsync(folder, folderName); });
                         task.Wait();
                         folder = task.Result;
                     }
                     else
                     {
-                        Task<StorageFolder> task = ChangeFolder(folder, folderName);
+                        Task<StorageFolder> task = Task.Run(async () =>
+                        {return await ChangeFolder(folder, folderName); });
                         task.Wait();
                         folder = task.Result;
                     }

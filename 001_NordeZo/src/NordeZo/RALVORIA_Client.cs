@@ -187,6 +187,8 @@ namespace NordeZo
 		public RALVORIA_Client(string path)
 		{
 			RALVORIAAssetManager manger = new RALVORIAAssetManager(path);			
+			// Calls go to the RALVORIAMgr that a full constructor built last.
+			ralvoriaMgr = RALVORIAMgr.GetManager();
 		}
 		// used for intializing the RALVORIA client
 		public RALVORIA_Client(IGCS_Delegate clientCallbacks, string pathToDatabase, string pathToAssets, RALVORIA_SERVER_STATUS ralvoriaDelagateServerCode, RALVORIA_DATA_STATUS ralvoriaDelegateDataStatusCode, string langCode, string ralvoriaAppName, string ralvoriaAppVersion){

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Threading.Tasks;
 using System.IO.IsolatedStorage;
 using System.Net.Http;
@@ -73,9 +74,8 @@ namespace NordeZo.JSON
                         this.processAssetListServerData();
                         if (manager != null)
                         {
-                            // Runs after processAssetListServerData. Parse errors are swallowed
-                            // there, so this success callback still fires when the list could not
-                            // be read.
+                            // Runs after processAssetListServerData, which throws for a list it
+                            // cannot read, so such a list is reported through the failure callback.
                             manager.assetManagerServerListDidFinishLoading();
                         }
                     }
@@ -102,7 +102,7 @@ namespace NordeZo.JSON
 
         /// <summary>
         /// Clears both catalogs first, so each run replaces the last one. Expects
-        /// {"result":{"data":[...]}}. Any error abandons the rest of the list, and
+        /// {"result":{"data":[...]}}. Any error abandons the rest of the list and is thrown on, and
         /// setServerAssetCatalog is then not called.
         /// </summary>
         private void
@@ -126,8 +126,8 @@ namespace NordeZo.JSON
                     var assetName = tempAsset.getAssetName();
                     bool alreadyExists = false;
                    
-                    // A repeated name gets one "1" appended, e.g. "intro" twice gives "intro" and
-                    // "intro1". The new name is not checked again.
+                    // A repeated name gets "1" appended until it is new, e.g. "intro" three
+                    // times gives "intro", "intro1" and "intro11".
                     foreach (AMPSAsset compareAsset in serverAssetCatalog)
                     {
                         if (compareAsset.getAssetName() == tempAsset.getAssetName())
@@ -136,16 +136,17 @@ namespace NordeZo.JSON
                         }
                     }
 
-                    if (alreadyExists)
+                    while (alreadyExists)
                     {
                         tempAsset.setAssetName(tempAsset.getAssetName() + "1");
+                        alreadyExists = serverAssetCatalog.Exists(compareAsset => compareAsset.getAssetName() == tempAsset.getAssetName());
                     }
                     
 
                     serverAssetCatalog.Add(tempAsset);
-                    // Double.Parse uses the current culture. A version that does not parse aborts
-                    // the whole list.
-                    double tempDoubleVersion = Double.Parse(tempAsset.getAssetVersion());
+                    // Versions are read with the invariant culture. A version that does not parse
+                    // aborts the whole list.
+                    double tempDoubleVersion = Double.Parse(tempAsset.getAssetVersion(), CultureInfo.InvariantCulture);
                     String serverVersion;
                     
                     // For a name not yet recorded, TryGetValue leaves serverVersion null and
@@ -154,15 +155,15 @@ namespace NordeZo.JSON
                     try
                     {
                         serverVersionCatalog.TryGetValue(tempAsset.getAssetName(), out serverVersion);
-                        if (tempDoubleVersion > Double.Parse(serverVersion))
+                        if (tempDoubleVersion > Double.Parse(serverVersion, CultureInfo.InvariantCulture))
                         {
-                            serverVersionCatalog.Add(tempAsset.getAssetName(), tempAsset.getAssetVersion());
+                            serverVersionCatalog[tempAsset.getAssetName()] = tempAsset.getAssetVersion();
                             newerVersionAvailable = true;
                         }
                     }
                     catch (Exception)
                     {
-                        serverVersionCatalog.Add(tempAsset.getAssetName(), tempAsset.getAssetVersion());
+                        serverVersionCatalog[tempAsset.getAssetName()] = tempAsset.getAssetVersion();
                         newerVersionAvailable = true;
                     }
 
@@ -180,7 +181,7 @@ namespace NordeZo.JSON
 
                 manager.setServerAssetCatalog(serverAssetCatalog, serverVersionCatalog);
             }
-            catch (Exception) { }
+            catch (Exception) { throw; }
         }
 
         private async void addServerAssetToAssetList(JObject assetData)
@@ -220,9 +221,9 @@ namespace NordeZo.JSON
 
 
             
-            // Add throws ArgumentException if the name is already in the local catalog.
+            // An asset already in the local catalog is replaced.
             Dictionary<String, AMPSAsset> localAssetCatalog = (Dictionary<String, AMPSAsset>)manager.getCurrentLocalAssetCatalog();
-            localAssetCatalog.Add(tempAsset.getAssetName(), tempAsset);
+            localAssetCatalog[tempAsset.getAssetName()] = tempAsset;
             manager.setCurrentLocalAssetCatalog(localAssetCatalog);
             AMPSAsset verifyAsset = manager.assetNamed(tempAsset.getAssetName());
 
