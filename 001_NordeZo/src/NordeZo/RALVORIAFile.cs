@@ -132,8 +132,7 @@ namespace NordeZo
                     }
                     // Each level is checked under the folder reached so far. Existing levels are
                     // opened and missing ones are created, so a partly existing chain is kept.
-                    if (!(Task.Run(async () =>
-                    {return await ExistsFolderAsync(folder.Path + "\\" + folderName); }).Result))
+                    if (!FolderExists(folder.Path + "\\" + folderName))
                     {
                         Task<StorageFolder> task = Task.Run(async () =>
                         {return await FolderCreateAsync(folder, folderName); });
