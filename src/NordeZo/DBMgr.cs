@@ -15,7 +15,7 @@ namespace NordeZo
 	/// <summary>
 	/// Row holding the sql column read from sqlite_master.
 	/// </summary>
-	internal class QuerryClass
+	internal class QueryClass
 	{
 		public string sql{
 			get;
@@ -235,12 +235,12 @@ namespace NordeZo
 			string primaryKey = "";
 			string updateValue = "";
 
-			System.Collections.Generic.IList<QuerryClass> sqlQuery;
+			IList<QueryClass> sqlQuery;
 			try{
-				sqlQuery= dbConn.Query<QuerryClass>("SELECT sql FROM sqlite_master WHERE tbl_name = ? AND type = 'table'", table);
+				sqlQuery= dbConn.Query<QueryClass>("SELECT sql FROM sqlite_master WHERE tbl_name = ? AND type = 'table'", table);
 
 				for (int i = 0; i < sqlQuery.Count; i++) {
-					QuerryClass qClass = sqlQuery[i];
+					QueryClass qClass = sqlQuery[i];
 					if (qClass.sql.Contains ("PRIMARY KEY")) {
 						string list = qClass.sql.Substring (0, qClass.sql.IndexOf ("PRIMARY KEY"));
 						if (list.IndexOf (",") > 0) {
