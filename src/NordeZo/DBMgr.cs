@@ -302,8 +302,7 @@ namespace NordeZo
 		/// <returns>The apostrophe.</returns>
 		/// <param name="data">Data.</param>
 		public string ReplaceApostrophe(string data){
-			string newString = data.Replace ("'", "''");
-			return newString;
+			return data.Replace ("'", "''");
 		}
 		/// <summary>
 		/// Gets the level map.

@@ -48,7 +48,6 @@ namespace NordeZo
                 // The destination path must contain a backslash. Its parent is created first
                 // because FileCopyAsync opens that folder by path.
                 String destFolder = destPath.Substring(0, destPath.LastIndexOf('\\'));
-                String destFileName = destPath.Substring(destPath.LastIndexOf('\\') + 1);
                 mkdirs(destFolder);
                 Task task = Task.Run(async () =>
                 {await FileCopyAsync(sourcePath, destPath, overwrite); });
@@ -178,7 +177,7 @@ namespace NordeZo
         {
             try
             {
-                StorageFolder file = await StorageFolder.GetFolderFromPathAsync(filePath);
+                await StorageFolder.GetFolderFromPathAsync(filePath);
                 return true;
             }
             catch (Exception e)
@@ -191,7 +190,7 @@ namespace NordeZo
         {
             try
             {
-                StorageFile file = await StorageFile.GetFileFromPathAsync(filePath);
+                await StorageFile.GetFileFromPathAsync(filePath);
                 return true;
             }
             catch (Exception e)
@@ -206,9 +205,7 @@ namespace NordeZo
             {
                 StorageFile file = await StorageFile.GetFileFromPathAsync(filePath);
                 Stream s = await file.OpenStreamForReadAsync();
-                StreamReader sw = new StreamReader(s);
-
-                return sw;
+                return new StreamReader(s);
             }
             catch (Exception e)
             {
@@ -238,8 +235,7 @@ namespace NordeZo
                 StorageFolder folder = await StorageFolder.GetFolderFromPathAsync(folderName);
                 StorageFile file = await folder.CreateFileAsync(fileName);
                 Stream s = await file.OpenStreamForWriteAsync();
-                StreamWriter sw = new StreamWriter(s);
-                return sw;
+                return new StreamWriter(s);
             }
             catch (Exception e)
             {
@@ -266,8 +262,7 @@ namespace NordeZo
                     fileName = filePath;
                 StorageFolder folder = await StorageFolder.GetFolderFromPathAsync(folderName);
                 StorageFile file = await folder.CreateFileAsync(fileName);
-                Stream s = await file.OpenStreamForWriteAsync();
-                return s;
+                return await file.OpenStreamForWriteAsync();
             }
             catch (Exception e)
             {

@@ -160,13 +160,11 @@ namespace NordeZo
 
         public bool DoesAssetExist(string assetName)
         {
-			bool result = this.assetManager.AssetDoesExist(assetName);
-			return result;
+			return this.assetManager.AssetDoesExist(assetName);
 		}
 
 		public bool IsAssetInstalled(string assetName){
-			bool result = this.assetManager.AssetIsInstalled(assetName);
-			return result;
+			return this.assetManager.AssetIsInstalled(assetName);
 		}
 
 #endregion Accessors
@@ -186,7 +184,7 @@ namespace NordeZo
 		private RALVORIAMgr ralvoriaMgr;
 		public RALVORIA_Client(string path)
 		{
-			RALVORIAAssetManager manger = new RALVORIAAssetManager(path);			
+			new RALVORIAAssetManager(path);
 			// Calls go to the RALVORIAMgr that a full constructor built last.
 			ralvoriaMgr = RALVORIAMgr.GetManager();
 		}
@@ -255,16 +253,12 @@ namespace NordeZo
 
 		public bool GCSAMPSAssetDoesExist(string assetName)
 		{
-			bool result = false;
-			result = ralvoriaMgr.DoesAssetExist(assetName);
-			return result;
+			return ralvoriaMgr.DoesAssetExist(assetName);
 		}
 		
 		public bool GCSAMPSAssetIsInstalled( string assetName)
 		{
-			bool result = false;
-            result = ralvoriaMgr.IsAssetInstalled(assetName);
-            return result;
+            return ralvoriaMgr.IsAssetInstalled(assetName);
         }
 
 		public void GCSAMPSDownloadAsset(string assetName)

@@ -123,7 +123,6 @@ namespace NordeZo.JSON
                     bool newerVersionAvailable = false;
                     var dict = (JObject)parsedObj[i];
                     AMPSAsset tempAsset = manager.initELVOFENAssetFromAssetDict(dict);
-                    var assetName = tempAsset.getAssetName();
                     bool alreadyExists = false;
                    
                     // A repeated name gets "1" appended until it is new, e.g. "intro" three
