@@ -112,7 +112,6 @@ namespace NordeZo.JSON
             serverAssetCatalog.Clear();
             serverVersionCatalog.Clear();
             
-            AMPSConstants.DEBUG_LOGGING();
             try
             {
                 JObject o = JObject.Parse(jsonContent);
@@ -230,7 +229,6 @@ namespace NordeZo.JSON
             if (verified)
             {
                 verifyAsset.setVerified(true);
-                AMPSConstants.DEBUG_LOGGING();
             }
         }
 
