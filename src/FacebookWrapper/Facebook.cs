@@ -329,8 +329,6 @@ namespace FacebookWrapper
 		{
 			Debug.WriteLine ("Deleting request: " + requestId);
 
-			dynamic d = new ExpandoObject();
-
 			try
 			{
 				object delData = await facebookClient.DeleteTaskAsync (requestId);
@@ -474,10 +472,8 @@ namespace FacebookWrapper
 						keys.Add ("createtime" + numRequests);
 						values.Add ("" + (long) requestEntry ["created_time"]);
 						
-						foreach (object okey in parsedData.Keys)
+						foreach (string key in parsedData.Keys)
 						{
-							string key = (string) okey;
-							
 							keys.Add(key + numRequests);
 							values.Add((string) parsedData[key]);
 						}
