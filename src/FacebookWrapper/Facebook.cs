@@ -827,7 +827,7 @@ namespace FacebookWrapper
 
 		public static string GetRequestUrl(String idDest, String title, String message, String requestType)
 		{
-			string uri = "http://www.facebook.com/dialog/apprequests?app_id=" + ApplicationId;
+			string uri = RequestBaseUrl + RequestAppUrl + ApplicationId;
 			uri += "&redirect_uri=" + RequestRedirectBaseUrl;
 			uri += "&message=" + Uri.EscapeDataString(message);
 			uri += "&title=" + Uri.EscapeDataString(title);
